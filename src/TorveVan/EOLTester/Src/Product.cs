@@ -1,0 +1,13 @@
+namespace EOLTester
+{
+    public abstract class Product
+    {
+        protected Product()
+        {
+        }
+    }
+    
+    class List<T1, T2>
+    {
+    }
+}
