@@ -15,11 +15,11 @@ namespace EOLTester
         private static CurrentRanger singletonObj;
 
         private static readonly SerialPort _serialPort = new SerialPort(
-                PDB.Inst.UartCurrentRangerPort,
-                (int)PDB.Inst.UartCurrentRangerBaud,
-                PDB.Inst.UartCurrentRangerParity,
-                (int)PDB.Inst.UartCurrentRangerBits,
-                PDB.Inst.UartCurrentRangerStopBits);
+                PDB.Inst.UartCurrentMeterPort,
+                (int)PDB.Inst.UartCurrentMeterBaud,
+                PDB.Inst.UartCurrentMeterParity,
+                (int)PDB.Inst.UartCurrentMeterBits,
+                PDB.Inst.UartCurrentMeterStopBits);
 
         private CurrentRanger()
         {

@@ -122,6 +122,10 @@ namespace EOLTester
             public string IccidGsm { get; set; }
             public int? VoltageGsm { get; set; }
             public int? TemperatureGsm { get; set; }
+            public double? Longitude { get; set; }
+            public double? Latitude { get; set; }
+            public int? ActivationSignalStrengthGsm { get; set; }
+            public int? TriggerSignalStrengthGsm { get; set; }
             public MeasurementException Error { get; set; }
         }
 

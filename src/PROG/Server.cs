@@ -13,7 +13,7 @@ namespace EOLTester
         static Server()
         {
             _httpClient = new HttpClient();
-            _httpClient.BaseAddress = new Uri("https://devices.example:6655/api/");
+            _httpClient.BaseAddress = new Uri(PDB.Inst.ServerApiAddress);
         }
 
         public static List<DeviceStateDto> GetDeviceHistory(int deviceId)

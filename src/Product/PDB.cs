@@ -56,6 +56,9 @@ namespace EOLTester
         public StopBits UartCurrentMeterStopBits { get; private set; }
 
         public string ServerAddress { get; private set; }
+        public string ServerApiAddress { get; private set; }
+        public double FactoryLocationLongitude { get; private set; }
+        public double FactoryLocationLatitude { get; private set; }
         public string LabelTemplatePathId { get; private set; }
         public string LabelTemplatePathError { get; private set; }
 
@@ -95,6 +98,9 @@ namespace EOLTester
             UartCurrentMeterStopBits = (StopBits)Enum.Parse(typeof(StopBits), _db.Query("init_eol_tester").Select("uart_current_ranger_stopbits").First<string>());
 
             ServerAddress = _db.Query("init_eol_tester").Select("server_address").First<string>();
+            ServerApiAddress = _db.Query("init_eol_tester").Select("server_api_address").First<string>();
+            FactoryLocationLongitude = _db.Query("init_eol_tester").Select("factory_location_longitude").First<double>();
+            FactoryLocationLatitude = _db.Query("init_eol_tester").Select("factory_location_latitude").First<double>();
             LabelTemplatePathId = _db.Query("init_eol_tester").Select("label_template_path_id").First<string>();
             LabelTemplatePathError = _db.Query("init_eol_tester").Select("label_template_path_error").First<string>();
 

@@ -1,0 +1,28 @@
+-- The result database (rdb_path): a row a tested board, as RDB.LogResult writes it.
+CREATE TABLE eol_tester_solo_sam_serial (
+    timestamp INTEGER NOT NULL,
+    pc_name TEXT,
+    ad2_version TEXT,
+    sw_version TEXT,
+    git_version TEXT,
+    sw_start_time INTEGER,
+    user_rfid TEXT,
+    candidate_type TEXT,
+    serial INTEGER,
+    serial_uc TEXT,
+    i_init INTEGER,
+    i_on INTEGER,
+    i_charger INTEGER,
+    u_bat INTEGER,
+    u_charger INTEGER,
+    charging_display_ok INTEGER,
+    charged_display_ok INTEGER,
+    display_ok INTEGER,
+    serial_gsm TEXT,
+    imsi_gsm TEXT,
+    iccid_gsm TEXT,
+    u_gsm INTEGER,
+    t_gsm INTEGER,
+    error TEXT,
+    result_time_in_sec INTEGER
+);

@@ -1,0 +1,26 @@
+/* Help for the current meter stand-in: Mono's SerialPort.Open sets DTR and RTS, which a pseudo-terminal
+ * refuses (ENOTTY). Preloaded (LD_PRELOAD), this lets the modem-line ioctls succeed there. */
+#define _GNU_SOURCE
+#include <dlfcn.h>
+#include <errno.h>
+#include <stdarg.h>
+#include <sys/ioctl.h>
+
+int ioctl(int fd, unsigned long request, ...)
+{
+    static int (*real_ioctl)(int, unsigned long, void *);
+    va_list args;
+    va_start(args, request);
+    void *arg = va_arg(args, void *);
+    va_end(args);
+    if (!real_ioctl)
+        real_ioctl = dlsym(RTLD_NEXT, "ioctl");
+    int result = real_ioctl(fd, request, arg);
+    if (result == -1 && errno == ENOTTY &&
+        (request == TIOCMGET || request == TIOCMSET || request == TIOCMBIS || request == TIOCMBIC)) {
+        if (request == TIOCMGET)
+            *(int *)arg = 0;
+        return 0;
+    }
+    return result;
+}
