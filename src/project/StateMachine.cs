@@ -81,6 +81,10 @@ namespace EOLTester
                 case ConfigGsmState _:
                     return new ConfigUc2State();
                 case ConfigUc2State _:
+                    return new CheckActivationState();
+                case CheckActivationState _:
+                    return new CheckTriggerState();
+                case CheckTriggerState _:
                     return new EvalJobState();
                 case EvalJobState _:
                     return new PrintLabelState();
@@ -111,6 +115,8 @@ namespace EOLTester
 			    case CheckUcDisplayState _:
 			    case ConfigGsmState _:
 			    case ConfigUc2State _:
+			    case CheckActivationState _:
+			    case CheckTriggerState _:
                     return new EvalJobState();
 			    case EvalJobState _:
 			    case PrintLabelState _:
