@@ -96,7 +96,7 @@ namespace EOLTester
                     u_gsm = CandidateResult.VoltageGsm,
                     t_gsm = CandidateResult.TemperatureGsm,
 
-                    error = CandidateResult.Error?.Message,
+                    error = CandidateResult.Error?.Message ?? "",
                     result_time_in_sec = resultTimeInSec
                 });
             _db.Execute(q);
