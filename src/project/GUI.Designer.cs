@@ -45,7 +45,6 @@ namespace EOLTester
             // 
             // labelResult
             // 
-            this.labelResult.Font = new System.Drawing.Font("Microsoft Sans Serif", 10F);
             this.labelResult.Location = new System.Drawing.Point(384, 110);
             this.labelResult.Name = "labelResult";
             this.labelResult.Size = new System.Drawing.Size(388, 320);
@@ -89,11 +88,11 @@ namespace EOLTester
             // 
             this.labelInfo.Location = new System.Drawing.Point(12, 540);
             this.labelInfo.Name = "labelInfo";
-            this.labelInfo.Size = new System.Drawing.Size(760, 20);
+            this.labelInfo.Size = new System.Drawing.Size(760, 28);
             // 
             // GUI
             // 
-            this.ClientSize = new System.Drawing.Size(784, 566);
+            this.ClientSize = new System.Drawing.Size(784, 574);
             this.Controls.Add(this.labelInstruction);
             this.Controls.Add(this.pictureBox);
             this.Controls.Add(this.labelResult);
