@@ -203,6 +203,22 @@ namespace EOLTester.Tests
         }
 
         [Fact, Order(14)]
+        public void PrintLabel_AMissingTemplateFailsTheStep()
+        {
+            _station.Sql("data/result.db", "INSERT INTO eol_tester_solo_sam_serial (timestamp, serial, serial_uc, error) VALUES (0, 9200000, 'printed', '')");
+            RDB.Inst.CandidateResult = new RDB.CandidateResultClass { Serial = 9200000 };
+            File.Move("stubs/labels/id.lbx", "stubs/labels/id.lbx.missing");
+            try
+            {
+                Assert.Equal("Can't print ID label", Run(new PrintLabelState()));
+            }
+            finally
+            {
+                File.Move("stubs/labels/id.lbx.missing", "stubs/labels/id.lbx");
+            }
+        }
+
+        [Fact, Order(15)]
         public void Verify_NamesTheMissingResultsUnlessAnErrorIsSet()
         {
             RDB.Inst.CandidateResult = new RDB.CandidateResultClass();
