@@ -158,6 +158,21 @@ namespace EOLTester.Tests
             Assert.Equal("ConfigUcState: A felvett áram 250mA nagyobb, mint a biztonságos 200mA.", RunWithBoard(new ConfigUcState(), "current_range_4", "-0.25", "-0.035"));
         }
 
+        [Fact, Order(16)]
+        public void ConfigUc_FlashesAFullSizeFirmwareThatTheProgrammerReportsPageByPage()
+        {
+            const string FIRMWARE = "stubs/fws/solo_sam/config/1.0.0/firmware.bin";
+            File.WriteAllBytes(FIRMWARE, new byte[256 * 1024]);
+            try
+            {
+                Assert.Null(Run(new ConfigUcState()));
+            }
+            finally
+            {
+                File.WriteAllBytes(FIRMWARE, new byte[0]);
+            }
+        }
+
         [Fact, Order(10)]
         public void ConfigGsm_RefusesAVoltageOutsideTheWindowAndATemperatureOutsideTheRange()
         {

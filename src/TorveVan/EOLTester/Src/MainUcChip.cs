@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace EOLTester
 {
@@ -192,20 +194,24 @@ namespace EOLTester
                 }
             };
             process.Start();
+            Task<string> stdErrText = process.StandardError.ReadToEndAsync();
+            Task<string> stdOutText = process.StandardOutput.ReadToEndAsync();
             process.WaitForExit();
             List<string> stdErr = new List<string>();
-            while (!process.StandardError.EndOfStream)
+            StringReader stdErrReader = new StringReader(stdErrText.Result);
+            while (stdErrReader.Peek() != -1)
             {
-                stdErr.Add(process.StandardError.ReadLine() ?? "");
+                stdErr.Add(stdErrReader.ReadLine() ?? "");
             }
             if (stdErr.Count != 0)
             {
                 throw new Exception(string.Join(" ", stdErr));
             }
             List<string> stdOut = new List<string>();
-            while (!process.StandardOutput.EndOfStream)
+            StringReader stdOutReader = new StringReader(stdOutText.Result);
+            while (stdOutReader.Peek() != -1)
             {
-                stdOut.Add(process.StandardOutput.ReadLine() ?? "");
+                stdOut.Add(stdOutReader.ReadLine() ?? "");
             }
             return stdOut;
         }
