@@ -45,7 +45,7 @@ namespace EOLTester
                 do
                 {
                     logContent.Add(curError.Message);
-                    logContent.AddRange(curError.StackTrace.Replace("\r", "").Split('\n'));
+                    logContent.AddRange((curError.StackTrace ?? "").Replace("\r", "").Split('\n'));
                     curError = curError.InnerException;
                 } while (curError != null);
 
