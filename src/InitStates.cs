@@ -94,7 +94,7 @@ namespace EOLTester
         {
             while (!leftPressed) if (_worker.CancellationPending) return;
             RDB.Inst.CandidateResult.IsChargedDisplayOk = true;
-            RDB.Inst.CandidateResult.ChargerVoltage = SoloSamMerged.ReadSourceVoltage();
+            RDB.Inst.CandidateResult.ChargerVoltage = SoloSam.ReadSourceVoltage();
         }
     }
 
@@ -118,7 +118,7 @@ namespace EOLTester
             AD2.Inst.SetDouts(PDB.Inst.AD2DoutPinBitfields[AD2.DOUT.LOAD_EN]);
             while (!leftPressed) if (_worker.CancellationPending) return;
             RDB.Inst.CandidateResult.IsChargingDisplayOk = true;
-            RDB.Inst.CandidateResult.ChargerCurrent = SoloSamMerged.ReadSourceCurrent(CurrentMeter.CurrentRange.A5);
+            RDB.Inst.CandidateResult.ChargerCurrent = SoloSam.ReadSourceCurrent(CurrentMeter.CurrentRange.A5);
             if (RDB.Inst.CandidateResult.ChargerCurrent < 20000) throw new Exception(string.Format("A mért {0}mA töltőáram kisebb a minimális {1}mA értéknél", RDB.Inst.CandidateResult.ChargerCurrent / 1000, 20));
         }
     }
@@ -132,10 +132,10 @@ namespace EOLTester
         {
             AD2.Inst.SwitchMainPower(AD2.MainPowerState.BATTERY_ON_BOARD, _worker);
             if (_worker.CancellationPending) return;
-            RDB.Inst.CandidateResult.InitCurrent = -1 * SoloSamMerged.ReadSourceCurrent(CurrentMeter.CurrentRange.mA5);
+            RDB.Inst.CandidateResult.InitCurrent = -1 * SoloSam.ReadSourceCurrent(CurrentMeter.CurrentRange.mA5);
             if (_worker.CancellationPending) return;
             if (Math.Abs(RDB.Inst.CandidateResult.InitCurrent.Value) > MAX_INIT_CURRENT) throw new Exception(string.Format("A felvett áram {0}mA abszolút értéke nagyobb, mint a biztonságos {1}mA.", RDB.Inst.CandidateResult.InitCurrent / 1000, MAX_INIT_CURRENT / 1000));
-            RDB.Inst.CandidateResult.BatteryVoltage = SoloSamMerged.ReadSourceVoltage();
+            RDB.Inst.CandidateResult.BatteryVoltage = SoloSam.ReadSourceVoltage();
             if (RDB.Inst.CandidateResult.BatteryVoltage > MAX_VOLTAGE) throw new Exception(string.Format("Az elemfeszültség {0}mV nagyobb, mint a biztonságos {1}mV.", RDB.Inst.CandidateResult.BatteryVoltage, MAX_VOLTAGE));
             if (RDB.Inst.CandidateResult.BatteryVoltage < MIN_VOLTAGE) throw new Exception(string.Format("Az elemfeszültség {0}mV kisebb, mint az elvárt {1}mV.", RDB.Inst.CandidateResult.BatteryVoltage, MIN_VOLTAGE));
         }
@@ -146,7 +146,7 @@ namespace EOLTester
         protected override void Do()
         {
             AD2.Inst.SwitchElectromagnet(true);
-            SoloSamMerged.UploadFirmware(true, _worker);
+            SoloSam.UploadFirmware(true, _worker);
             if (_worker.CancellationPending) return;
         }
     }
@@ -156,24 +156,24 @@ namespace EOLTester
         protected override void Do()
         {
             AD2.Inst.ConfigureGsmUart();
-            SoloSamMerged.SetGsmAutoBauding(_worker);
+            SoloSam.SetGsmAutoBauding(_worker);
             if (_worker.CancellationPending) return;
-            SoloSamMerged.SetGsmNetworkAnswerStyle(_worker);
+            SoloSam.SetGsmNetworkAnswerStyle(_worker);
             if (_worker.CancellationPending) return;
-            SoloSamMerged.SetGsmDnsHandling(_worker);
+            SoloSam.SetGsmDnsHandling(_worker);
             if (_worker.CancellationPending) return;
-            SoloSamMerged.SetLowVoltageWarningOff(_worker);
+            SoloSam.SetLowVoltageWarningOff(_worker);
             if (_worker.CancellationPending) return;
-            RDB.Inst.CandidateResult.SerialGsm = SoloSamMerged.ReadGsmSerial(_worker);
+            RDB.Inst.CandidateResult.SerialGsm = SoloSam.ReadGsmSerial(_worker);
             if (_worker.CancellationPending) return;
-            RDB.Inst.CandidateResult.IccidGsm = SoloSamMerged.ReadGsmIccd(_worker);
+            RDB.Inst.CandidateResult.IccidGsm = SoloSam.ReadGsmIccd(_worker);
             if (_worker.CancellationPending) return;
-            RDB.Inst.CandidateResult.ImsiGsm = SoloSamMerged.ReadGsmImsi(_worker);
+            RDB.Inst.CandidateResult.ImsiGsm = SoloSam.ReadGsmImsi(_worker);
             if (_worker.CancellationPending) return;
-            RDB.Inst.CandidateResult.VoltageGsm = SoloSamMerged.ReadGsmVoltage(_worker);
+            RDB.Inst.CandidateResult.VoltageGsm = SoloSam.ReadGsmVoltage(_worker);
             if (_worker.CancellationPending) return;
             if (RDB.Inst.CandidateResult.VoltageGsm > RDB.Inst.CandidateResult.BatteryVoltage * 110 / 100 || RDB.Inst.CandidateResult.VoltageGsm < RDB.Inst.CandidateResult.BatteryVoltage * 90 / 100) throw new Exception(string.Format("A GSM chip által mért feszültég {0}mV az elvárt {1}+-{2}mV tartományon kívül van", RDB.Inst.CandidateResult.VoltageGsm, RDB.Inst.CandidateResult.BatteryVoltage, RDB.Inst.CandidateResult.BatteryVoltage * 10 / 100));
-            RDB.Inst.CandidateResult.TemperatureGsm = SoloSamMerged.ReadGsmTemperature(_worker);
+            RDB.Inst.CandidateResult.TemperatureGsm = SoloSam.ReadGsmTemperature(_worker);
             if (RDB.Inst.CandidateResult.TemperatureGsm < 10) throw new Exception(string.Format("A mért hőmérséklet {0}°C kisebb a minimális {1}°C értéknél", RDB.Inst.CandidateResult.TemperatureGsm, 10));
             if (RDB.Inst.CandidateResult.TemperatureGsm > 45) throw new Exception(string.Format("A mért hőmérséklet {0}°C nagyobb a maximális {1}°C értéknél", RDB.Inst.CandidateResult.TemperatureGsm, 45));
         }
@@ -214,12 +214,12 @@ namespace EOLTester
             foreach (MainUcChip.LEDColor color in Enum.GetValues(typeof(MainUcChip.LEDColor)))
             {
                 _color = color;
-                for (int i = 0; !_worker.CancellationPending && i < 8; i++) SoloSamMerged.SetLED(i, color, _worker);
+                for (int i = 0; !_worker.CancellationPending && i < 8; i++) SoloSam.SetLED(i, color, _worker);
                 if (_worker.CancellationPending) return;
                 while (_color == color && !_worker.CancellationPending) ;
             }
             RDB.Inst.CandidateResult.IsDisplayOk = !IsBackRequest;
-            for (int i = 0; !_worker.CancellationPending && i < 8; i++) SoloSamMerged.SetLED(i, null, _worker);
+            for (int i = 0; !_worker.CancellationPending && i < 8; i++) SoloSam.SetLED(i, null, _worker);
         }
     }
 
@@ -328,10 +328,10 @@ namespace EOLTester
             if (_worker.CancellationPending) return;
 
             AD2.Inst.SwitchElectromagnet(true);
-            RDB.Inst.CandidateResult.OnCurrent = -1 * SoloSamMerged.ReadSourceCurrent(CurrentMeter.CurrentRange.mA500);
+            RDB.Inst.CandidateResult.OnCurrent = -1 * SoloSam.ReadSourceCurrent(CurrentMeter.CurrentRange.mA500);
             if (_worker.CancellationPending) return;
             if (RDB.Inst.CandidateResult.OnCurrent > MAX_ON_CURRENT) throw new Exception(string.Format("A felvett áram {0}mA nagyobb, mint a biztonságos {1}mA.", RDB.Inst.CandidateResult.OnCurrent / 1000, MAX_ON_CURRENT / 1000));
-            SoloSamMerged.UploadFirmware(false, _worker);
+            SoloSam.UploadFirmware(false, _worker);
             if (_worker.CancellationPending) return;
             AD2.Inst.SwitchElectromagnet(false);
             System.Threading.Thread.Sleep(1000);
@@ -339,13 +339,13 @@ namespace EOLTester
             AD2.Inst.ConfigureUcUart();
             Helper.Wait(MainUcChip.BOOT_TO_CONFIG_MODE_TIME, _worker);
             if (_worker.CancellationPending) return;
-            SoloSamMerged.ResetUartCommWithUc(_worker);
+            SoloSam.ResetUartCommWithUc(_worker);
             if (_worker.CancellationPending) return;
-            RDB.Inst.CandidateResult.SerialUc = SoloSamMerged.ReadUcSerial(_worker); // First try: It can fail if the correct SAM Solo is not connected.
+            RDB.Inst.CandidateResult.SerialUc = SoloSam.ReadUcSerial(_worker); // First try: It can fail if the correct SAM Solo is not connected.
             if (_worker.CancellationPending) return;
             var serial = RDB.Inst.GetSerial(RDB.Inst.CandidateResult.SerialUc);
-            SoloSamMerged.SetSerial(serial, _worker);
-            SoloSamMerged.ClearLog(_worker);
+            SoloSam.SetSerial(serial, _worker);
+            SoloSam.ClearLog(_worker);
             RDB.Inst.CandidateResult.Serial = serial;
         }
     }

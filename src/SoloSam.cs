@@ -2,7 +2,7 @@ using System;
 
 namespace EOLTester
 {
-    public class SoloSamMerged : Product
+    public class SoloSam : Product
     {
         public const int NUMBER_OF_LEDS = 8;
 
