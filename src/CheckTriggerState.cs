@@ -32,7 +32,7 @@ namespace EOLTester
                     if (dto.longitude.HasValue) RDB.Inst.CandidateResult.Longitude = dto.longitude;
                     if (dto.latitude.HasValue) RDB.Inst.CandidateResult.Latitude = dto.latitude;
                     RDB.Inst.CandidateResult.TriggerSignalStrengthGsm = dto.signalStrength;
-                    if (RDB.Inst.CandidateResult.TriggerSignalStrengthGsm < 20) throw new Exception($"A mért {RDB.Inst.CandidateResult.TriggerSignalStrengthGsm}%-os GSM térerő kisebb a minimális {20}%-nál");
+                    if (RDB.Inst.CandidateResult.TriggerSignalStrengthGsm < CheckActivationState.MIN_SIGNAL_STRENGTH) throw new Exception($"A mért {RDB.Inst.CandidateResult.TriggerSignalStrengthGsm}%-os GSM térerő kisebb a minimális {CheckActivationState.MIN_SIGNAL_STRENGTH}%-nál");
 
                     var lng = RDB.Inst.CandidateResult.Longitude;
                     var lat = RDB.Inst.CandidateResult.Latitude;

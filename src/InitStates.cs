@@ -214,12 +214,12 @@ namespace EOLTester
             foreach (MainUcChip.LEDColor color in Enum.GetValues(typeof(MainUcChip.LEDColor)))
             {
                 _color = color;
-                for (int i = 0; !_worker.CancellationPending && i < 8; i++) SoloSam.SetLED(i, color, _worker);
+                for (int i = 0; !_worker.CancellationPending && i < SoloSam.NUMBER_OF_LEDS; i++) SoloSam.SetLED(i, color, _worker);
                 if (_worker.CancellationPending) return;
                 while (_color == color && !_worker.CancellationPending) ;
             }
             RDB.Inst.CandidateResult.IsDisplayOk = !IsBackRequest;
-            for (int i = 0; !_worker.CancellationPending && i < 8; i++) SoloSam.SetLED(i, null, _worker);
+            for (int i = 0; !_worker.CancellationPending && i < SoloSam.NUMBER_OF_LEDS; i++) SoloSam.SetLED(i, null, _worker);
         }
     }
 
