@@ -23,12 +23,12 @@ namespace EOLTester
             AD2.Inst.SwitchMainPower(AD2.MainPowerState.OFF, this._worker);
             while (!_worker.CancellationPending)
             {
-                var deviceHostory = Server.GetDeviceHistory(RDB.Inst.CandidateResult.Serial.Value);
-                if (deviceHostory.Count > n)
+                var deviceHistory = Server.GetDeviceHistory(RDB.Inst.CandidateResult.Serial.Value);
+                if (deviceHistory.Count > n)
                 {
                     //az utolsó küldés az aktiválódás
                     Console.Beep();
-                    var dto = deviceHostory.Last();
+                    var dto = deviceHistory.Last();
                     if (dto.status != "ACTIVE") throw new Exception("Az aktiválódásról küldött üzenet állapota \"" + dto.status + "\" \"ACTIVE\" helyett");
                     RDB.Inst.CandidateResult.Longitude = dto.longitude;
                     RDB.Inst.CandidateResult.Latitude = dto.latitude;

@@ -21,12 +21,12 @@ namespace EOLTester
             int n = Server.GetDeviceHistory(RDB.Inst.CandidateResult.Serial.Value).Count;
             while (!_worker.CancellationPending)
             {
-                var deviceHostory = Server.GetDeviceHistory(RDB.Inst.CandidateResult.Serial.Value);
-                if (deviceHostory.Count > n)
+                var deviceHistory = Server.GetDeviceHistory(RDB.Inst.CandidateResult.Serial.Value);
+                if (deviceHistory.Count > n)
                 {
                     //az utolsó küldés a 'kioldás'
                     Console.Beep();
-                    var dto = deviceHostory.Last();
+                    var dto = deviceHistory.Last();
                     if (dto.status != "OFF") throw new Exception("A fogásról küldött üzenet állapota \"" + dto.status + "\" \"OFF\" helyett");
                     
                     if (dto.longitude.HasValue) RDB.Inst.CandidateResult.Longitude = dto.longitude;

@@ -212,24 +212,24 @@ namespace EOLTester
         private static void UARTQuery(string msg, string[] awaitedContent, System.ComponentModel.BackgroundWorker worker)
         {
             UARTSendCommand(msg);
-            string[] awaitedConents = new string[awaitedContent.Length + 1];
-            awaitedConents[0] = msg.Replace("\x1A", "");
+            string[] awaitedContents = new string[awaitedContent.Length + 1];
+            awaitedContents[0] = msg.Replace("\x1A", "");
             for (int i = 0; i < awaitedContent.Length; i++)
             {
-                awaitedConents[i+1] = awaitedContent[i];
+                awaitedContents[i+1] = awaitedContent[i];
             }
-            AwaitContent(awaitedConents, worker);
+            AwaitContent(awaitedContents, worker);
             for (int i = 0; i < awaitedContent.Length; i++)
             {
-                awaitedContent[i] = awaitedConents[i+1];
+                awaitedContent[i] = awaitedContents[i+1];
             }
         }
 
         private static void UARTQuery(string msg, string awaitedResponse, System.ComponentModel.BackgroundWorker worker)
         {
-            string[] awaitedConents = new string[1];
-            awaitedConents[0] = awaitedResponse;
-            UARTQuery(msg, awaitedConents, worker);
+            string[] awaitedContents = new string[1];
+            awaitedContents[0] = awaitedResponse;
+            UARTQuery(msg, awaitedContents, worker);
         }
         
         /// <summary>

@@ -166,7 +166,7 @@ namespace EOLTester
             if (_worker.CancellationPending) return;
             RDB.Inst.CandidateResult.SerialGsm = SoloSam.ReadGsmSerial(_worker);
             if (_worker.CancellationPending) return;
-            RDB.Inst.CandidateResult.IccidGsm = SoloSam.ReadGsmIccd(_worker);
+            RDB.Inst.CandidateResult.IccidGsm = SoloSam.ReadGsmIccid(_worker);
             if (_worker.CancellationPending) return;
             RDB.Inst.CandidateResult.ImsiGsm = SoloSam.ReadGsmImsi(_worker);
             if (_worker.CancellationPending) return;
@@ -311,9 +311,9 @@ namespace EOLTester
                 }
             };
             p.Start();
-            var commited = p.StandardOutput.EndOfStream;
+            var committed = p.StandardOutput.EndOfStream;
             try { p.Kill(); } catch { }
-            return commited;
+            return committed;
         }
     }
 

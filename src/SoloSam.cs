@@ -102,7 +102,7 @@ namespace EOLTester
             return GsmChip.ReadImsi(worker);
         }
 
-        internal static string ReadGsmIccd(System.ComponentModel.BackgroundWorker worker)
+        internal static string ReadGsmIccid(System.ComponentModel.BackgroundWorker worker)
         {
             return GsmChip.ReadIccid(worker);
         }
