@@ -124,8 +124,7 @@ namespace EOLTester
         {
             string[] response = new string[] { null, "OK" };
             UARTQuery("AT+EGMR=0,5", response, worker);
-            var test = response[0].Split('"');
-            return test[1];
+            return response[0].Split('"')[1];
         }
 
         internal static void SetDnsHandling(System.ComponentModel.BackgroundWorker worker)
@@ -227,9 +226,7 @@ namespace EOLTester
 
         private static void UARTQuery(string msg, string awaitedResponse, System.ComponentModel.BackgroundWorker worker)
         {
-            string[] awaitedContents = new string[1];
-            awaitedContents[0] = awaitedResponse;
-            UARTQuery(msg, awaitedContents, worker);
+            UARTQuery(msg, new string[] { awaitedResponse }, worker);
         }
         
         /// <summary>
@@ -340,7 +337,7 @@ namespace EOLTester
         {
             if (signalStrength == 99)
                 return 0;
-            return 100 * (signalStrength - - 113) / 62;
+            return 100 * (signalStrength + 113) / 62;
         }
     }
 }

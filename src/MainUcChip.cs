@@ -99,7 +99,7 @@ namespace EOLTester
 
         public static void SetLED(int ledNumber, MainUcChip.LEDColor? color, System.ComponentModel.BackgroundWorker worker)
         {
-            string response = UARTQuery($"D!{ledNumber}{(color == null? 'O': color.ToString()[0])}", worker);
+            UARTQuery($"D!{ledNumber}{(color == null? 'O': color.ToString()[0])}", worker);
         }
 
         public static bool UARTQuerySensor(System.ComponentModel.BackgroundWorker worker)

@@ -24,8 +24,7 @@ namespace EOLTester
                 throw new Exception(String.Format("HTTP request for {0} failed with code {1}", nameof(GetDeviceHistory), response.StatusCode));
             }
             var content = response.Content.ReadAsStringAsync().Result;
-            List<DeviceStateDto> retval = JsonConvert.DeserializeObject<List<DeviceStateDto>>(content);
-            return retval;
+            return JsonConvert.DeserializeObject<List<DeviceStateDto>>(content);
         }
     }
 

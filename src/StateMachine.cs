@@ -106,7 +106,7 @@ namespace EOLTester
 			    case IdentCandidateTypeState _:
                     return new IdentUserState();
 			    case WaitForStartState _:
-                    return PDB.POSSIBLE_CANDIDATE_NAMES.Length == 1 ? (State)new IdentUserState() : new IdentCandidateTypeState();
+                    return PDB.POSSIBLE_CANDIDATE_NAMES.Length == 1 ? new IdentUserState() : new IdentCandidateTypeState();
 				case InitJobState _:
 			    case CheckBatteryChargerDisplayChargingState _:
 			    case CheckBatteryChargerDisplayFullState _:
