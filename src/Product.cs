@@ -6,8 +6,4 @@ namespace EOLTester
         {
         }
     }
-    
-    class List<T1, T2>
-    {
-    }
 }
