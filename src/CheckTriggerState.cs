@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 
 namespace EOLTester
 {
@@ -17,8 +16,8 @@ namespace EOLTester
         }
         protected override void Do()
         {
-            AD2.Inst.SwitchElectromagnet(false);
             int n = Server.GetDeviceHistory(RDB.Inst.CandidateResult.Serial.Value).Count;
+            AD2.Inst.SwitchElectromagnet(false);
             while (!_worker.CancellationPending)
             {
                 var deviceHistory = Server.GetDeviceHistory(RDB.Inst.CandidateResult.Serial.Value);
@@ -50,7 +49,7 @@ namespace EOLTester
                     }
                     break;
                 }
-                Thread.Sleep(5000);
+                Helper.Wait(5000, _worker);
             }
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -184,7 +185,7 @@ namespace EOLTester.Tests
         }
 
         [Fact, Order(11)]
-        public void ServerMessages_AWrongStatusAWeakSignalAndAFarLocationFail()
+        public void ServerMessages_AWrongStatusAWeakSignalAndAFarLocationFailAndVisszaEndsTheWaitAtOnce()
         {
             const int DEVICE = 9100000;
             RDB.Inst.CandidateResult = new RDB.CandidateResultClass { Serial = DEVICE };
@@ -195,6 +196,10 @@ namespace EOLTester.Tests
                 Run(new CheckActivationState(), () => _station.Post(DEVICE, "ACTIVE", FACTORY_LATITUDE, FACTORY_LONGITUDE, 10)));
             Assert.StartsWith("CheckTriggerState: A GPS szenzor által szolgáltatott helyadatok pontatlanok.",
                 Run(new CheckTriggerState(), () => _station.Post(DEVICE, "OFF", FACTORY_LATITUDE + 0.01, FACTORY_LONGITUDE, 60)));
+
+            var sinceVissza = new Stopwatch();
+            Assert.Equal("CheckTriggerState: A teszt meg lett szakítva", Run(new CheckTriggerState(), () => { _station.Click("VISSZA"); sinceVissza.Start(); }));
+            Assert.InRange(sinceVissza.ElapsedMilliseconds, 0, 1000);
         }
 
         [Fact, Order(12)]
