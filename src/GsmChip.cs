@@ -236,6 +236,7 @@ namespace EOLTester
         /// <param name="worker"></param>
         /// <param name="timeout"></param>
         /// <exception cref="TimeoutException"></exception>
+        /// <exception cref="OperationCanceledException"></exception>
         public static void AwaitContent(string[] awaitedContent, System.ComponentModel.BackgroundWorker worker, int timeout = 10000)
         {
             DateTime time = DateTime.Now;
@@ -247,7 +248,7 @@ namespace EOLTester
                 {
                     message += rcv;
                     if (ProcessContent(awaitedContent, message)) {
-                        break;
+                        return;
                     }
                     time = DateTime.Now;
                     Helper.Wait(1, null);
@@ -258,6 +259,7 @@ namespace EOLTester
                 }
 
             }
+            throw new OperationCanceledException("A teszt meg lett szakítva");
         }
 
         public static bool ProcessContent(string[] awaitedSubcontents, string content)

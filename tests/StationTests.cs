@@ -203,7 +203,7 @@ namespace EOLTester.Tests
         }
 
         [Fact, Order(12)]
-        public void UARTQuery_AnInvalidCommandAndASilentUcThrow()
+        public void UARTQuery_AnInvalidCommandASilentUcAndACancelledGsmReadThrow()
         {
             var worker = new BackgroundWorker();
             Assert.Throws<ArgumentException>(() => MainUcChip.UARTQuery("QQQ?", worker));
@@ -211,6 +211,10 @@ namespace EOLTester.Tests
             _station.SetBoard("uc_serial", null);
             Assert.Throws<TimeoutException>(() => MainUcChip.UARTQuery("M?", worker));
             _station.SetBoard("uc_serial", GOOD_UC);
+
+            var cancelled = new BackgroundWorker { WorkerSupportsCancellation = true };
+            cancelled.CancelAsync();
+            Assert.Equal("A teszt meg lett szakítva", Assert.Throws<OperationCanceledException>(() => GsmChip.ReadSerial(cancelled)).Message);
         }
 
         [Fact, Order(13)]
