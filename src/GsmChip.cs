@@ -198,7 +198,7 @@ namespace EOLTester
             }
             catch
             {
-                return 2; // busy.
+                return 0; // error
             }
 
             if (stat[3][0] == '1' || stat[3][0] == '5')
