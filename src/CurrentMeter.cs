@@ -45,7 +45,7 @@ namespace EOLTester
             System.Threading.Thread.Sleep(100);
             string answer = _serialPort.ReadExisting();
             SetCurrentRange(CurrentRange.A5);
-            return (int)(double.Parse(answer.Remove(answer.Length-2).Replace('.',',')) * 1000000);
+            return (int)(double.Parse(answer.Remove(answer.Length-2), System.Globalization.CultureInfo.InvariantCulture) * 1000000);
         }
 
         private void SetCurrentRange(CurrentRange range)

@@ -91,7 +91,7 @@ namespace EOLTester
                 string[] numbers = answer.Split(new string[] { "\r\n" }, StringSplitOptions.None);
                 foreach (var num in numbers)
                 {
-                    if (double.TryParse(num.Replace('.', ','), out double number))
+                    if (double.TryParse(num, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double number))
                         return (int)Math.Round(number * 1000000, 0);
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -151,6 +152,21 @@ namespace EOLTester.Tests
         {
             Assert.Equal("CheckConnectorState: A felvett áram 5mA abszolút értéke nagyobb, mint a biztonságos 4mA.", RunWithBoard(new CheckConnectorState(), "current_range_2", "-0.005", "-0.0015"));
             Assert.Equal("CheckConnectorState: Az elemfeszültség 5200mV nagyobb, mint a biztonságos 5000mV.", RunWithBoard(new CheckConnectorState(), "voltage", "5.2", "4.05"));
+        }
+
+        [Fact, Order(17)]
+        public void CurrentMeter_ReadsTheMetersAnswerInAnyCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            try
+            {
+                Assert.Equal(-1500, CurrentMeter.Inst.ReadCurrent(CurrentMeter.CurrentRange.mA5));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact, Order(9)]
