@@ -47,6 +47,7 @@ namespace EOLTester
             }
             ResetDouts();
             ConfigureDouts(PDB.Inst.AD2DoutPinBitfieldsSum);
+            ConfigureAOUT();
             ConfigureAINs(worker);
             return version;
         }
