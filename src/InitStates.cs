@@ -76,7 +76,7 @@ namespace EOLTester
 
     public class CheckBatteryChargerDisplayFullState : CheckState
     {
-        bool leftPressed;
+        volatile bool leftPressed;
 
         protected override void UpdateUIEntry()
         {
@@ -100,7 +100,7 @@ namespace EOLTester
 
     public class CheckBatteryChargerDisplayChargingState : CheckState
     {
-        bool leftPressed;
+        volatile bool leftPressed;
         protected override void UpdateUIEntry()
         {
             base.UpdateUIEntry();
