@@ -298,7 +298,7 @@ namespace EOLTester
 
         private bool IsCurrentBranchCommitted()
         {
-            var p = new System.Diagnostics.Process()
+            using (var p = new System.Diagnostics.Process()
             {
                 StartInfo = new System.Diagnostics.ProcessStartInfo()
                 {
@@ -309,11 +309,13 @@ namespace EOLTester
                     CreateNoWindow = true,
                     WorkingDirectory = ""
                 }
-            };
-            p.Start();
-            var committed = p.StandardOutput.EndOfStream;
-            try { p.Kill(); } catch { }
-            return committed;
+            })
+            {
+                p.Start();
+                var committed = p.StandardOutput.EndOfStream;
+                try { p.Kill(); } catch { }
+                return committed;
+            }
         }
     }
 

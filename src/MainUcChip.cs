@@ -180,7 +180,7 @@ namespace EOLTester
 
         private static List<string> ExecuteCMDProcess(string arguments)
         {
-            Process process = new Process()
+            using (Process process = new Process()
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -192,28 +192,30 @@ namespace EOLTester
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Normal,
                 }
-            };
-            process.Start();
-            Task<string> stdErrText = process.StandardError.ReadToEndAsync();
-            Task<string> stdOutText = process.StandardOutput.ReadToEndAsync();
-            process.WaitForExit();
-            List<string> stdErr = new List<string>();
-            StringReader stdErrReader = new StringReader(stdErrText.Result);
-            while (stdErrReader.Peek() != -1)
+            })
             {
-                stdErr.Add(stdErrReader.ReadLine() ?? "");
+                process.Start();
+                Task<string> stdErrText = process.StandardError.ReadToEndAsync();
+                Task<string> stdOutText = process.StandardOutput.ReadToEndAsync();
+                process.WaitForExit();
+                List<string> stdErr = new List<string>();
+                StringReader stdErrReader = new StringReader(stdErrText.Result);
+                while (stdErrReader.Peek() != -1)
+                {
+                    stdErr.Add(stdErrReader.ReadLine() ?? "");
+                }
+                if (stdErr.Count != 0)
+                {
+                    throw new Exception(string.Join(" ", stdErr));
+                }
+                List<string> stdOut = new List<string>();
+                StringReader stdOutReader = new StringReader(stdOutText.Result);
+                while (stdOutReader.Peek() != -1)
+                {
+                    stdOut.Add(stdOutReader.ReadLine() ?? "");
+                }
+                return stdOut;
             }
-            if (stdErr.Count != 0)
-            {
-                throw new Exception(string.Join(" ", stdErr));
-            }
-            List<string> stdOut = new List<string>();
-            StringReader stdOutReader = new StringReader(stdOutText.Result);
-            while (stdOutReader.Peek() != -1)
-            {
-                stdOut.Add(stdOutReader.ReadLine() ?? "");
-            }
-            return stdOut;
         }
 
         public static void DeleteFlash()
