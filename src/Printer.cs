@@ -20,14 +20,19 @@ namespace EOLTester
             var doc = new bpac.DocumentClass();
             if (doc.Open(PDB.Inst.LabelTemplatePathId))
             {
-                var label = (IObject)doc.GetObject("id");
-                label.Text = id.ToString();
+                try
+                {
+                    var label = (IObject)doc.GetObject("id");
+                    label.Text = id.ToString();
 
-                doc.StartPrint("", PrintOptionConstants.bpoDefault);
-                doc.PrintOut(1, PrintOptionConstants.bpoDefault);
-                doc.EndPrint();
-
-                doc.Close();
+                    doc.StartPrint("", PrintOptionConstants.bpoDefault);
+                    doc.PrintOut(1, PrintOptionConstants.bpoDefault);
+                    doc.EndPrint();
+                }
+                finally
+                {
+                    doc.Close();
+                }
             }
             else { throw new Exception("Can't print ID label"); }
         }
@@ -37,16 +42,21 @@ namespace EOLTester
             var doc = new bpac.DocumentClass();
             if (doc.Open(PDB.Inst.LabelTemplatePathError))
             {
-                var idLabel = (IObject)doc.GetObject("id");
-                var errorLabel = (IObject)doc.GetObject("errorText");
-                idLabel.Text = id.ToString();
-                errorLabel.Text = message;
+                try
+                {
+                    var idLabel = (IObject)doc.GetObject("id");
+                    var errorLabel = (IObject)doc.GetObject("errorText");
+                    idLabel.Text = id.ToString();
+                    errorLabel.Text = message;
 
-                doc.StartPrint("", bpac.PrintOptionConstants.bpoDefault);
-                doc.PrintOut(1, PrintOptionConstants.bpoDefault);
-                doc.EndPrint();
-
-                doc.Close();
+                    doc.StartPrint("", bpac.PrintOptionConstants.bpoDefault);
+                    doc.PrintOut(1, PrintOptionConstants.bpoDefault);
+                    doc.EndPrint();
+                }
+                finally
+                {
+                    doc.Close();
+                }
             }
             else { throw new Exception("Can't print error label"); }
         }
